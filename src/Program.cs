@@ -14,7 +14,8 @@ namespace HollowKnightStreamTaunts;
 /// </summary>
 internal static class Program
 {
-    private const string WelcomeUrl = "wss://eventsub.wss.twitch.tv/ws";
+    private static string WelcomeUrl = "wss://eventsub.wss.twitch.tv/ws";
+    private static string HelixUrl = "https://api.twitch.tv/helix";
     private const string RedemptionType = "channel.channel_points_custom_reward_redemption.add";
 
     private static string? _clientId;
@@ -192,7 +193,7 @@ internal static class Program
             transport = new { method = "websocket", session_id = sessionId }
         };
         var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-        var resp = await http.PostAsync("https://api.twitch.tv/helix/eventsub/subscriptions", content);
+        var resp = await http.PostAsync(HelixUrl + "/eventsub/subscriptions", content);
         var text = await resp.Content.ReadAsStringAsync();
 
         // A failed subscription is only logged. The session keeps running and receives keepalives
@@ -205,7 +206,7 @@ internal static class Program
 
     private static async Task<string> ResolveBroadcasterIdAsync(HttpClient http, string login)
     {
-        var resp = await http.GetAsync("https://api.twitch.tv/helix/users?login=" + Uri.EscapeDataString(login));
+        var resp = await http.GetAsync(HelixUrl + "/users?login=" + Uri.EscapeDataString(login));
         var text = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode)
             throw new Exception($"helix/users {(int)resp.StatusCode}: {text}");
@@ -237,6 +238,8 @@ internal static class Program
             _oauth = (Get(tw, "OAuth") ?? "").Replace("oauth:", "").Trim();
             _channel = Get(tw, "Channel");
             _broadcasterId = Get(tw, "BroadcasterId");
+            WelcomeUrl = Get(tw, "EventSubUrl") ?? WelcomeUrl;
+            HelixUrl = Get(tw, "HelixUrl") ?? HelixUrl;
             _rewardFilter = Get(root, "RewardTitle");
             _tauntFile = Get(root, "TauntFile");
         }
