@@ -17,6 +17,7 @@ public sealed class BotTests : IDisposable
 {
     private const string ClientId = "stubclientid4k2m9x7q1w8e3r5t6y";
     private const string Token = "stubtokencaminante7h3k9d2q5w8z";
+    private const string OtherUsersToken = "stubtokentejedora4m8p1x6c3v9b";
     private static readonly string Bin = AppContext.BaseDirectory;
 
     private readonly string _dir = Directory.CreateTempSubdirectory("bot").FullName;
@@ -32,17 +33,9 @@ public sealed class BotTests : IDisposable
     [Fact]
     public async Task Job1_RefusesMissingInvalidOrUnfilledConfig()
     {
-        var bot = StartBot(null);
-        Assert.Equal(1, await bot.ExitCodeAsync());
-        Assert.Contains("Falta appsettings.json", bot.Output);
-
-        bot = StartBot("{ \"Twitch\": ");
-        Assert.Equal(1, await bot.ExitCodeAsync());
-        Assert.Contains("appsettings.json inválido", bot.Output);
-
-        bot = StartBot(File.ReadAllText(Setting("Example")));
-        Assert.Equal(1, await bot.ExitCodeAsync());
-        Assert.Contains("Completá ClientId, OAuth y TauntFile", bot.Output);
+        await AssertEndsWithAsync(null, "Falta appsettings.json");
+        await AssertEndsWithAsync("{ \"Twitch\": ", "appsettings.json inválido");
+        await AssertEndsWithAsync(File.ReadAllText(Setting("Example")), "Completá ClientId, OAuth y TauntFile");
     }
 
     [Fact]
@@ -51,20 +44,16 @@ public sealed class BotTests : IDisposable
         var stub = await StartStubAsync();
         var bot = StartBot(Config(stub, "caminante", Token));
         await bot.WaitForAsync("(id 141981764)");
-
-        bot = StartBot(Config(stub, "nadie", Token));
-        Assert.Equal(1, await bot.ExitCodeAsync());
-        Assert.Contains("no encontrado", bot.Output);
-
-        bot = StartBot(Config(stub, "caminante", "tokendesconocido"));
-        Assert.Equal(1, await bot.ExitCodeAsync());
-        Assert.Contains("No pude resolver el canal/token", bot.Output);
+        await AssertEndsWithAsync(Config(stub, "nadie", Token), "no encontrado");
+        await AssertEndsWithAsync(Config(stub, "caminante", "tokendesconocido"), "No pude resolver el canal/token");
     }
 
     [Fact]
     public async Task Job3And4_SubscribesAndWritesAcceptedRedemptions()
     {
         var stub = await StartStubAsync();
+        // A token of another user than the broadcaster is refused, and the bot logs it.
+        await StartBot(Config(stub, "caminante", OtherUsersToken)).WaitForAsync("Falló la suscripción (403)");
         var bot = StartBot(Config(stub, "caminante", "oauth:" + Token, rewardTitle: "Taunt"));
         await bot.WaitForAsync("Suscripto");
 
@@ -126,6 +115,13 @@ public sealed class BotTests : IDisposable
         return Start(_dir, Path.Combine(dir, "HollowKnightStreamTaunts.dll"));
     }
 
+    private async Task AssertEndsWithAsync(string? appsettings, string message)
+    {
+        var bot = StartBot(appsettings);
+        Assert.Equal(1, await bot.ExitCodeAsync());
+        Assert.Contains(message, bot.Output);
+    }
+
     private async Task<string> StartStubAsync()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -160,14 +156,11 @@ public sealed class BotTests : IDisposable
             {
                 WorkingDirectory = workDir,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
             _process = Process.Start(info)!;
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
         }
 
         public string Output { get { lock (_output) return _output.ToString(); } }
