@@ -16,6 +16,7 @@ var app = builder.Build();
 var clientId = app.Configuration["ClientId"];
 var users = app.Configuration.GetSection("Users").Get<User[]>() ?? [];
 var sessions = new ConcurrentDictionary<string, Session>();
+User? ByLogin(string? login) => users.FirstOrDefault(u => string.Equals(u.Login, login, StringComparison.OrdinalIgnoreCase));
 
 app.UseWebSockets();
 
@@ -39,8 +40,7 @@ app.Use(async (ctx, next) =>
 
 app.MapGet("/helix/users", (string? login) => Results.Json(new
 {
-    data = users.Where(u => string.Equals(u.Login, login, StringComparison.OrdinalIgnoreCase))
-        .Select(u => new { u.Id, u.Login, display_name = u.Login })
+    data = ByLogin(login) is { } u ? new[] { new { u.Id, u.Login, display_name = u.Login } } : []
 }));
 
 app.MapPost("/helix/eventsub/subscriptions", (HttpContext ctx, SubscriptionRequest req) =>
@@ -76,7 +76,8 @@ app.Map("/ws", async (HttpContext ctx) =>
         {
             session = new { id = session.Id, status = "connected", keepalive_timeout_seconds = KeepaliveSeconds, connected_at = DateTime.UtcNow }
         });
-        var receive = ws.ReceiveAsync(new byte[4096], CancellationToken.None);
+        var buffer = new byte[4096];
+        var receive = ws.ReceiveAsync(buffer, CancellationToken.None);
         while (!stopping.IsCancellationRequested)
         {
             if (await Task.WhenAny(receive, Task.Delay(KeepaliveSeconds * 1000, stopping)) != receive)
@@ -87,7 +88,7 @@ app.Map("/ws", async (HttpContext ctx) =>
             else if ((await receive).MessageType == WebSocketMessageType.Close)
                 break;
             else
-                receive = ws.ReceiveAsync(new byte[4096], CancellationToken.None);
+                receive = ws.ReceiveAsync(buffer, CancellationToken.None);
         }
         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
     }
@@ -102,7 +103,7 @@ app.Map("/ws", async (HttpContext ctx) =>
 // How a viewer redeems here: a notification goes to every session subscribed on that channel.
 app.MapPost("/mock/redemptions", async (Redemption r) =>
 {
-    var broadcaster = users.FirstOrDefault(u => string.Equals(u.Login, r.Channel, StringComparison.OrdinalIgnoreCase));
+    var broadcaster = ByLogin(r.Channel);
     if (broadcaster is null)
         return Error(404, "Unknown channel");
     var ev = new
