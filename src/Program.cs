@@ -92,6 +92,12 @@ internal static class Program
         bool subscribed = false;
         var buffer = new byte[16 * 1024];
         var sb = new StringBuilder();
+        // The decoder keeps the bytes of a character split across two receives until the rest arrives.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        // Silence longer than the session_welcome's keepalive_timeout_seconds (10 s until then) plus
+        // 5 s means the connection dropped without a close: the receive is cancelled and the session fails.
+        int keepaliveSeconds = 10;
 
         while (ws.State == WebSocketState.Open)
         {
@@ -99,14 +105,15 @@ internal static class Program
             WebSocketReceiveResult result;
             do
             {
-                result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                using var silence = new CancellationTokenSource(TimeSpan.FromSeconds(keepaliveSeconds + 5));
+                result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), silence.Token);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     // A server Close is acknowledged, and the next session starts from WelcomeUrl.
                     await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                     return WelcomeUrl;
                 }
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
             } while (!result.EndOfMessage);
 
             using var doc = JsonDocument.Parse(sb.ToString());
@@ -120,6 +127,7 @@ internal static class Program
                 case "session_welcome":
                 {
                     var sessionId = root.GetProperty("payload").GetProperty("session").GetProperty("id").GetString()!;
+                    keepaliveSeconds = root.GetProperty("payload").GetProperty("session").GetProperty("keepalive_timeout_seconds").GetInt32();
                     if (!subscribed)
                     {
                         await SubscribeAsync(http, sessionId);
