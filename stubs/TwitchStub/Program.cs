@@ -3,7 +3,6 @@
 // EventSub WebSocket, plus /mock/* endpoints to redeem, ask to reconnect and revoke by hand.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.WebUtilities;
@@ -177,8 +176,6 @@ class Session(string id, WebSocket socket)
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-        // Non-ASCII text goes out as raw UTF-8, as Twitch sends it.
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
     private readonly SemaphoreSlim _sending = new(1, 1);

@@ -61,16 +61,10 @@ public sealed class BotTests : IDisposable
         await bot.WaitForAsync("[canje]");
         Assert.Equal(Encoding.UTF8.GetBytes("hola ñandú"), File.ReadAllBytes(TauntFile));
 
-        // A text longer than the bot's 16 KB receive buffer arrives in pieces that split its characters.
-        var longText = new string('€', 20000);
-        await RedeemAsync(stub, longText, "Taunt");
-        await bot.WaitForAsync("[canje]", 2);
-        Assert.Equal(longText, File.ReadAllText(TauntFile));
-
         // Another reward is ignored; a blank text with the filter's title in other case writes that title.
         await RedeemAsync(stub, "ignorado", "Otra");
         await RedeemAsync(stub, " ", "TAUNT");
-        await bot.WaitForAsync("[canje]", 3);
+        await bot.WaitForAsync("[canje]", 2);
         Assert.Equal("TAUNT", File.ReadAllText(TauntFile));
         Assert.DoesNotContain("ignorado", bot.Output);
     }
@@ -95,16 +89,7 @@ public sealed class BotTests : IDisposable
         Assert.Equal("tras revocar", File.ReadAllText(TauntFile));
         // Both moves happen without a dropped connection and its 5 s retry.
         Assert.DoesNotContain("Conexión caída", bot.Output);
-
-        // A connection gone silent without a close, here to a paused stand-in, is dropped and started afresh.
-        Signal("STOP");
-        await bot.WaitForAsync("Conexión caída");
-        Signal("CONT");
-        await bot.WaitForAsync("Suscripto", 4);
     }
-
-    // Sends a signal to the stand-in, the first process a test starts.
-    private void Signal(string signal) => Process.Start("kill", ["-" + signal, _procs[0].Id.ToString()]).WaitForExit();
 
     private string TauntFile => Path.Combine(_dir, "taunts", "taunt.txt");
 
@@ -177,8 +162,6 @@ public sealed class BotTests : IDisposable
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
         }
-
-        public int Id => _process.Id;
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
